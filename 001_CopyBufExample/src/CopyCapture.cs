@@ -1,4 +1,5 @@
 using System;//控制台程序
+using CxpCapDemo;
 using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
