@@ -255,8 +255,11 @@ static void text_of(const feature_t *f, char *text, size_t size)
 {
     if (f->type == T_INTEGER)
         snprintf(text, size, "%lld", (long long)f->i);
-    else if (f->type == T_FLOAT)
-        snprintf(text, size, "%.17g", f->f);
+    else if (f->type == T_FLOAT) {
+        snprintf(text, size, "%.15g", f->f);
+        if (strtod(text, NULL) != f->f)
+            snprintf(text, size, "%.17g", f->f);
+    }
     else
         snprintf(text, size, "%s", f->s);
 }
