@@ -57,7 +57,7 @@ namespace Tests
                 if (!process.WaitForExit(10000))
                     process.Kill();
                 process.WaitForExit();
-                return Tuple.Create(process.HasExited ? process.ExitCode : -1, output.ToString());
+                return Tuple.Create(process.ExitCode, output.ToString());
             }
         }
     }
