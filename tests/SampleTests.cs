@@ -232,6 +232,8 @@ namespace Tests
 
             LibScap.SequencerControlParam param = new LibScap.SequencerControlParam();
             param.SequencerMode = "On";
+            param.SequencerSetCount = 2;
+            param.SequencerSetSelector = 1;
             param.SequencerExposureTime = 3000;
             param.SequencerGainRaw = 4;
             param.SequencerBalanceRatio_R = 1.2;
@@ -239,6 +241,8 @@ namespace Tests
             param.SequencerBalanceRatio_B = 1.5;
             cap.MultiSetCameraFeature(param);
             Assert.Equal("On", cap.GetCameraFeature("SequencerMode"));
+            Assert.Equal("2", cap.GetCameraFeature("SequencerSetCount"));
+            Assert.Equal("1", cap.GetCameraFeature("SequencerSetSelector"));
             Assert.Equal("3000", cap.GetCameraFeature("SequencerExposureTime"));
             Assert.Equal("4", cap.GetCameraFeature("SequencerGainRaw"));
             Assert.Equal("Blue", cap.GetCameraFeature("SequencerBalanceRatioselector"));

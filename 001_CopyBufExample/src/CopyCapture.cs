@@ -157,6 +157,7 @@ namespace CopyBufExample
                     Console.WriteLine("start error is {0}, info:{1}\n", res, buf);
 
                 }
+                return;
             }
             for (int i = 0; i < 5000; i++)
             {
@@ -239,12 +240,12 @@ namespace CopyBufExample
             LibScap.scap_init();
             IntPtr card = LibScap.scap_create_card((0));
             IntPtr camera = LibScap.scap_create_by_camera(card, 0);
-            // On failure the card and the library stay open, and no close or done call is made for
-            // them.
             if (camera == IntPtr.Zero)
             {
                 Console.WriteLine("Open camera failed!");
                 Console.ReadKey();
+                LibScap.scap_close_card(card);
+                LibScap.scap_done();
             }
             else
             {

@@ -55,6 +55,7 @@ namespace CxpCapDemo
 
                 Console.WriteLine("Open camera failed, press any key to exit!");
                 MessageBox.Show("打开相机失败,可尝试切换链接速率", "ERROR", MessageBoxButtons.AbortRetryIgnore);
+                LibScap.scap_close_card(h_card);
                 return false;
             }
             return true;
@@ -278,8 +279,8 @@ namespace CxpCapDemo
         {
 
             bool bret = LibScap.scap_set_string(h_scap, LibScap.scap_level.scap_camera, "SequencerMode", param.SequencerMode);
-            LibScap.scap_get_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetCount", ref param.SequencerSetCount);
-            LibScap.scap_get_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetSelector", ref param.SequencerSetSelector);
+            LibScap.scap_set_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetCount", param.SequencerSetCount);
+            LibScap.scap_set_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetSelector", param.SequencerSetSelector);
             LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_camera, "SequencerExposureTime", param.SequencerExposureTime);
             LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_camera, "SequencerGainRaw", param.SequencerGainRaw);
             // Each SequencerBalanceRatio write goes to the channel last selected, so every

@@ -46,11 +46,12 @@ namespace EasyScapProj
 
             //2. 通过扫描方式获取的链路创建流通道（跟接的视频设备索引号有关） 
             IntPtr h_scap_device = LibScap.scap_create_by_camera(h_scap_card, 0);
-            // On this path the card stays open and the library is not shut down.
             if (h_scap_device == IntPtr.Zero)
             {
                 Console.WriteLine("Open camera and stream failed, press any key to exit!");
                 Console.ReadKey();
+                LibScap.scap_close_card(h_scap_card);
+                LibScap.scap_done();
                 return;
             }
 
