@@ -86,13 +86,13 @@ namespace CxpCapDemo
         //开始抓取图像,开启抓取线程
         public bool start_run_param(LibScap.scap_callback grab_callback, uint buf_num)
         {
-            double exposuretime = 10000;
-            double freq = 1000;
+            double freq = 10000;
+            double exposuretime = 1000;
             // Frame period 10000 and exposure 1000, in the units start_click_param uses: 10 ms
             // period and 1 ms exposure. DeviceTriggerMode is left as it is, unlike in
             // start_click_param.
-            LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_device, "DeviceFramePeriod", exposuretime);
-            LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_device, "DeviceExposureTime", freq);
+            LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_device, "DeviceFramePeriod", freq);
+            LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_device, "DeviceExposureTime", exposuretime);
             LibScap.scap_set_integer(h_scap, LibScap.scap_level.scap_device, "DevicePulseNumber", 0);
             // Keeping the delegate in a field keeps it reachable while native capture calls it; a
             // local would let the garbage collector reclaim it mid-capture.
