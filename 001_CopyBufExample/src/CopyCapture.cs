@@ -108,7 +108,7 @@ namespace CopyBufExample
             // array.
             dst_bufs = null;
         }
-        public Boolean DemoBugMalloc(IntPtr h_cap)
+        public Boolean DemoBufMalloc(IntPtr h_cap)
         {
             Boolean result = true;
             ulong payloadsize = 0;
@@ -179,7 +179,7 @@ namespace CopyBufExample
         public void CaptureProc02(System.IntPtr h_cap)
         {
             bool startValue = LibScap.scap_start(h_cap, (uint)255);
-            if (!DemoBugMalloc(h_cap))
+            if (!DemoBufMalloc(h_cap))
                 return;
             for (int count = 0; count < 10; count++)
             {
@@ -198,7 +198,7 @@ namespace CopyBufExample
                 ulong buf_size = 0;
                 if (LibScap.scap_get_buf(h_cap, GetBufTimeOut, ref p_cap_buf, ref p_buf_base, ref buf_size))
                 {
-                    // The copy is clamped to the size allocated in DemoBugMalloc, so a larger
+                    // The copy is clamped to the size allocated in DemoBufMalloc, so a larger
                     // delivered buffer cannot overrun the destination array.
                     if (buf_size > dst_buf_size)
                         buf_size = dst_buf_size;
