@@ -39,7 +39,6 @@ namespace CopyBufExample
                 return;
             }
 
-            IntPtr p_tem_cap = (IntPtr)p_cb_contex;
             {
                 if (p_base != IntPtr.Zero)
                 {
@@ -165,7 +164,7 @@ namespace CopyBufExample
                 // from trigger to frame arrival; a frame that arrives after the next trigger is
                 // measured against the newer start time.
                 startTime = DateTime.Now;
-                LibScap.scap_set_command(h_cap, LibScap.scap_level.scap_camera, ("TriggerSoftware"));
+                LibScap.scap_set_command(h_cap, LibScap.scap_level.scap_camera, "TriggerSoftware");
                 // Triggers are spaced at least 10 ms apart, so 5000 triggers take at least 50 s;
                 // the late count is printed without waiting for the last frames to arrive.
                 Thread.Sleep(10);
@@ -178,12 +177,12 @@ namespace CopyBufExample
 
         public void CaptureProc02(System.IntPtr h_cap)
         {
-            bool startValue = LibScap.scap_start(h_cap, (uint)255);
+            LibScap.scap_start(h_cap, 255);
             if (!DemoBufMalloc(h_cap))
                 return;
             for (int count = 0; count < 10; count++)
             {
-                LibScap.scap_set_command(h_cap, LibScap.scap_level.scap_device, ("DeviceTriggerStart"));
+                LibScap.scap_set_command(h_cap, LibScap.scap_level.scap_device, "DeviceTriggerStart");
                 // Ten device triggers are sent before any buffer is read, so the frames wait in
                 // the driver queue until the loop below drains them.
                 Thread.Sleep(13);
@@ -238,7 +237,7 @@ namespace CopyBufExample
         public void ZKCaptureProc()
         {
             LibScap.scap_init();
-            IntPtr card = LibScap.scap_create_card((0));
+            IntPtr card = LibScap.scap_create_card(0);
             IntPtr camera = LibScap.scap_create_by_camera(card, 0);
             if (camera == IntPtr.Zero)
             {

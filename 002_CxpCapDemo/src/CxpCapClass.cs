@@ -17,7 +17,7 @@ namespace CxpCapDemo
         public long m_height = 1080;
         public CxpCapClass()
         {
-            bool retcode = LibScap.scap_init();
+            LibScap.scap_init();
         }
 
         //打开相机，成功返回true
@@ -34,8 +34,8 @@ namespace CxpCapDemo
             // Interface settings go on the card before scap_create_by_camera. Its failure message
             // suggests changing the link rate, so link setup matters at that step.
             LibScap.scap_set_string(h_card, LibScap.scap_level.scap_interface, "FirmwareMode", "AAAA");
-            bool b = LibScap.scap_set_integer(h_card, LibScap.scap_level.scap_interface, "DeviceSelector", card_index);
-             b = LibScap.scap_set_string(h_card, LibScap.scap_level.scap_interface, "CxpLinkConfiguration", "Auto");
+            LibScap.scap_set_integer(h_card, LibScap.scap_level.scap_interface, "DeviceSelector", card_index);
+            LibScap.scap_set_string(h_card, LibScap.scap_level.scap_interface, "CxpLinkConfiguration", "Auto");
             LibScap.gentl_dev_info dev_info = new LibScap.gentl_dev_info(); //预读相机信息
             // The pre-read result is only logged; a failure here does not stop opening.
             if (LibScap.scap_preread_device_info(h_card, 0, ref dev_info))
@@ -278,7 +278,7 @@ namespace CxpCapDemo
         public void MultiSetCameraFeature(LibScap.SequencerControlParam param)
         {
 
-            bool bret = LibScap.scap_set_string(h_scap, LibScap.scap_level.scap_camera, "SequencerMode", param.SequencerMode);
+            LibScap.scap_set_string(h_scap, LibScap.scap_level.scap_camera, "SequencerMode", param.SequencerMode);
             LibScap.scap_set_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetCount", param.SequencerSetCount);
             LibScap.scap_set_integer(h_scap, LibScap.scap_level.scap_camera, "SequencerSetSelector", param.SequencerSetSelector);
             LibScap.scap_set_float(h_scap, LibScap.scap_level.scap_camera, "SequencerExposureTime", param.SequencerExposureTime);

@@ -17,7 +17,6 @@ namespace EasyScapProj
             // tied to a channel.
             if (p_cb_contex == IntPtr.Zero)
                 return;
-            IntPtr h_scap_device = p_cb_contex;
             // A null base address means no frame data, so nothing is printed.
             if (p_base != IntPtr.Zero)
             {
@@ -29,11 +28,8 @@ namespace EasyScapProj
 
         public void CaptureProc()
         {
-            // 数据状态和参数
-            bool ret = false;
-
             //初始化库 
-            ret = LibScap.scap_init();
+            LibScap.scap_init();
 
             //1. 创建采集卡操作句柄
             IntPtr h_scap_card = LibScap.scap_create_card(0);
@@ -61,21 +57,21 @@ namespace EasyScapProj
             string json_file_0 = "software.json";
             // Device-level settings are applied before camera-level ones; the return values are
             // not checked.
-            ret = LibScap.scap_set_param_by_file(h_scap_device, eLevel, json_file_0);
+            LibScap.scap_set_param_by_file(h_scap_device, eLevel, json_file_0);
 
             // 3.2 设置视频源输出参数 - 可通过上位机生成 或者 直接调用scap_set_parameter 接口设置参数
             eLevel = LibScap.scap_level.scap_camera;
             string json_file_1 = "camera.json";
-            ret = LibScap.scap_set_param_by_file(h_scap_device, eLevel, json_file_1);
+            LibScap.scap_set_param_by_file(h_scap_device, eLevel, json_file_1);
 
             // 设置相机回调函数
             capture_callback = this.video_callback;
             // The device handle is passed as the callback context, so the callback receives it as
             // its first argument.
-            ret = LibScap.scap_start_capture(h_scap_device, capture_callback, h_scap_device, 16u, UInt64.MaxValue, false);
+            LibScap.scap_start_capture(h_scap_device, capture_callback, h_scap_device, 16u, UInt64.MaxValue, false);
             // Capture is started before the trigger command, so the callback is registered when
             // frames begin.
-            ret = LibScap.scap_set_command(h_scap_device, LibScap.scap_level.scap_device, "DeviceTriggerStart");
+            LibScap.scap_set_command(h_scap_device, LibScap.scap_level.scap_device, "DeviceTriggerStart");
 
             // 3.3 开始采集 
             Console.WriteLine("Press any key to stop capture!");
