@@ -139,15 +139,14 @@ namespace CopyBufExample
         public void CaptureProc01(System.IntPtr h_cap)
         {
             LibScap.cxp_callback_param cb_param = new LibScap.cxp_callback_param();
-            // All bits set is the largest ulong value, which appears to be used as an effectively
-            // unlimited wait.
-            cb_param.i_timeout = 0xffffffffffffffff;
+            // The largest ulong value appears to be used as an effectively unlimited wait.
+            cb_param.i_timeout = UInt64.MaxValue;
             LibScap.scap_set_callback_param(h_cap, ref cb_param);
 
             // The delegate is kept in a field so the garbage collector cannot reclaim it while
             // native code still calls it; a local would be collected after this method returns.
             capture_callback = new LibScap.scap_callback(video_callback);
-            if (false == LibScap.scap_start_capture(h_cap, capture_callback, h_cap, 32, 0xffffffffffffffff, false))
+            if (false == LibScap.scap_start_capture(h_cap, capture_callback, h_cap, 32, UInt64.MaxValue, false))
             {
                 {
                     ulong buf_size = 1024;
@@ -188,7 +187,7 @@ namespace CopyBufExample
                 Thread.Sleep(13);
             }
 
-            ulong GetBufTimeOut = 0xffffffffffffffff;
+            ulong GetBufTimeOut = UInt64.MaxValue;
             int frame_count = 0;
             while (frame_count < 10) // 采集10次
             {

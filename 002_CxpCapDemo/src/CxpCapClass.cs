@@ -97,7 +97,7 @@ namespace CxpCapDemo
             // Keeping the delegate in a field keeps it reachable while native capture calls it; a
             // local would let the garbage collector reclaim it mid-capture.
             capture_callback = new LibScap.scap_callback(grab_callback);
-            bool retcode = LibScap.scap_start_capture(h_scap, capture_callback, h_scap, buf_num, 0xffffffffffffffff, true);
+            bool retcode = LibScap.scap_start_capture(h_scap, capture_callback, h_scap, buf_num, UInt64.MaxValue, true);
             return retcode;
 
         }
@@ -119,7 +119,7 @@ namespace CxpCapDemo
             // Stored in the field for the same reason as in start_run_param: the native side holds
             // it until capture stops.
             capture_callback = new LibScap.scap_callback(grab_callback);
-            bool retcode = LibScap.scap_start_capture(h_scap, capture_callback, h_scap, buf_num, 0xffffffffffffffff, true);
+            bool retcode = LibScap.scap_start_capture(h_scap, capture_callback, h_scap, buf_num, UInt64.MaxValue, true);
             return retcode;
         }
 
